@@ -238,6 +238,15 @@ namespace GPrint
             buildNewXPSFile(xpsFile, pagesToKeep, false);
         }
 
+        /// <summary>
+        /// pageRemoval=true means pagesToRemove is the set to drop; the remaining pages keep their
+        /// document order.
+        /// </summary>
+        public void RemovePagesFromXpsFile(string xpsFile, int[] pagesToRemove)
+        {
+            buildNewXPSFile(xpsFile, pagesToRemove, true);
+        }
+
         private void buildNewXPSFile(string xpsFileToProcess, int[] pageSet, bool pageRemoval)
         {
             Collection imgExtractColl = new Collection();
