@@ -390,9 +390,10 @@ namespace GPrint
                                 }
                             }
 
-                            // Any resource still referenced by some page, kept or not, is taken
-                            // back off the deletion list, so a resource shared with a kept page
-                            // survives.
+                            // Any resource still referenced by a kept page is taken back off
+                            // the deletion list, so a resource shared with a kept page survives.
+                            if (shouldThisPageBeExcluded(i, pageSet, pageRemoval))
+                                continue;
                             foreach (PackageRelationship ppr in pp.GetRelationships())
                             {
                                 // we need to remove any resource references found within the selected page
