@@ -59,17 +59,14 @@ namespace GPrint.Tests
         [Fact]
         public void imagetogray_SavesGrayInTheNamedFormatAndNothingForAnUnknownOne()
         {
-            using (var gray = utilities.imagetogray(MakeImage(ImageFormat.Jpeg, Color.FromArgb(200, 30, 90)), ".JPG"))
-            using (var result = new Bitmap(gray))
+            foreach (var (format, ftype) in new[] { (ImageFormat.Jpeg, ".JPG"), (ImageFormat.Bmp, ".BMP") })
             {
-                Assert.Equal(ImageFormat.Jpeg.Guid, result.RawFormat.Guid);
-                AssertGray(result.GetPixel(1, 1));
-            }
-            using (var gray = utilities.imagetogray(MakeImage(ImageFormat.Bmp, Color.FromArgb(200, 30, 90)), ".BMP"))
-            using (var result = new Bitmap(gray))
-            {
-                Assert.Equal(ImageFormat.Bmp.Guid, result.RawFormat.Guid);
-                AssertGray(result.GetPixel(1, 1));
+                using (var gray = utilities.imagetogray(MakeImage(format, Color.FromArgb(200, 30, 90)), ftype))
+                using (var result = new Bitmap(gray))
+                {
+                    Assert.Equal(format.Guid, result.RawFormat.Guid);
+                    AssertGray(result.GetPixel(1, 1));
+                }
             }
             Assert.Equal(0, utilities.imagetogray(MakeImage(ImageFormat.Bmp, Color.Red), ".XYZ").Length);
         }
