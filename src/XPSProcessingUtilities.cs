@@ -95,10 +95,11 @@ namespace GPrint
                             // within the following strlen+9 characters, i.e. enough to cover '"#'
                             // plus up to eight hex digits.
                             colstr = rtb.Substring(startPos, strlen + (Strings.InStr(rtb.Substring(startPos + 1, strlen + 9), "\"") - 1));
-                            // Collist and CollistG stay index-aligned: each original color string
-                            // at position j has its gray form at the same j, and duplicates are
-                            // added only once.
-                            if ((Collist.IndexOf(colstr) == -1))
+                            // Only a colour value ('"#' with six or eight hex digits and the closing
+                            // quote) is collected. Collist and CollistG stay index-aligned: each
+                            // original color string at position j has its gray form at the same j,
+                            // and duplicates are added only once.
+                            if ((Collist.IndexOf(colstr) == -1) & System.Text.RegularExpressions.Regex.IsMatch(colstr, "^\"#([0-9A-Fa-f]{2})?[0-9A-Fa-f]{6}\"$"))
                             {
                                 Collist.Add(colstr);
                                 CollistG.Add(coltogray(colstr));

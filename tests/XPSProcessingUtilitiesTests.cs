@@ -41,6 +41,8 @@ namespace GPrint.Tests
         {
             Assert.Equal("\"#8F8F8F\"", utilities.coltogray("\"#FF0000\""));
             Assert.Equal("\"#808F8F8F\"", utilities.coltogray("\"#80FF0000\""));
+            // Page text that starts with '#' but is no colour value must not reach coltogray.
+            utilities.findTextAndHighlight("\"#", "<Glyphs Fill=\"#FF0000\" UnicodeString=\"#1\" /></FixedPage>");
         }
 
         [Fact]
