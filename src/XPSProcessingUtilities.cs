@@ -157,6 +157,8 @@ namespace GPrint
                 ia.Dispose();
 
                 newpic.Save(bmp, System.Drawing.Imaging.ImageFormat.Png);
+                newpic.Dispose();
+                img.Dispose();
                 return bmp;
 
 
@@ -188,6 +190,8 @@ namespace GPrint
 
                 g.DrawImage(orgimage, new System.Drawing.Rectangle(0, 0, orgimage.Width, orgimage.Height), 0, 0, orgimage.Width, orgimage.Height, System.Drawing.GraphicsUnit.Pixel, ia);
                 g.Dispose();
+                ia.Dispose();
+                orgimage.Dispose();
 
                 // Ftype is expected uppercased by the caller; a type outside this list leaves the
                 // returned stream empty.
@@ -205,7 +209,7 @@ namespace GPrint
                     grayscaleImage.Save(bmp, System.Drawing.Imaging.ImageFormat.Emf);
                 else if (Ftype == ".TIF" | Ftype.ToUpper() == ".TIFF")
                     grayscaleImage.Save(bmp, System.Drawing.Imaging.ImageFormat.Tiff);
-
+                grayscaleImage.Dispose();
 
                 return bmp;
 
