@@ -36,13 +36,13 @@ namespace GPrint
                 try
                 {
                     rs = Conversion.Hex(R);
-                    if ((Strings.Len(rs) < 2))
+                    if (Strings.Len(rs) < 2)
                         rs = "0" + rs;
                     gs = Conversion.Hex(G);
-                    if ((Strings.Len(gs) < 2))
+                    if (Strings.Len(gs) < 2)
                         gs = "0" + gs;
                     bs = Conversion.Hex(B);
-                    if ((Strings.Len(bs) < 2))
+                    if (Strings.Len(bs) < 2)
                         bs = "0" + bs;
                     strrgb = rs + gs + bs;
                 }
@@ -61,7 +61,7 @@ namespace GPrint
                 alpha = "";
                 // Length counts the leading quote and '#', so only an 8-digit ARGB value (length
                 // 10 with both) carries an alpha pair at characters 3-4.
-                if ((l > 9))
+                if (l > 9)
                     alpha = Strings.Mid(col, 3, 2);
                 // Reads the last six hex digits as three channel bytes, so a value like #80FF0000
                 // or #FF0000 yields n1=255, n2=0, n3=0 and gray = 255*0.56 = 142.8; any leading
@@ -84,7 +84,7 @@ namespace GPrint
                 int endPos = rtb.Length;
                 colstr = "";
                 startPos = 0;
-                while ((startPos < endPos))
+                while (startPos < endPos)
                 {
                     if (startPos + strlen < endPos)
                     {
@@ -231,7 +231,7 @@ namespace GPrint
                 var fixedDocument = fixedDocumentReader.FixedDocuments[0];
 
                 return fixedDocument.FixedPages.Count;
-            };
+            }
         }
 
         /// <summary>
@@ -360,7 +360,7 @@ namespace GPrint
                                     }
                                 }
                                 XmlReader xReader = p.XmlReader;
-                                if (!(xReader == null))
+                                if (xReader != null)
                                 {
                                     while (xReader.Read())
                                     {
