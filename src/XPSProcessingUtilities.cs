@@ -99,7 +99,7 @@ namespace GPrint
                             // quote) is collected. Collist and CollistG stay index-aligned: each
                             // original color string at position j has its gray form at the same j,
                             // and duplicates are added only once.
-                            if ((Collist.IndexOf(colstr) == -1) & System.Text.RegularExpressions.Regex.IsMatch(colstr, "^\"#([0-9A-Fa-f]{2})?[0-9A-Fa-f]{6}\"$"))
+                            if (Collist.IndexOf(colstr) == -1 && System.Text.RegularExpressions.Regex.IsMatch(colstr, "^\"#([0-9A-Fa-f]{2})?[0-9A-Fa-f]{6}\"$"))
                             {
                                 Collist.Add(colstr);
                                 CollistG.Add(coltogray(colstr));
@@ -195,7 +195,7 @@ namespace GPrint
 
                 // Ftype is expected uppercased by the caller; a type outside this list leaves the
                 // returned stream empty.
-                if (Ftype == ".JPG" | Ftype == ".JPEG")
+                if (Ftype == ".JPG" || Ftype == ".JPEG")
                     grayscaleImage.Save(bmp, System.Drawing.Imaging.ImageFormat.Jpeg);
                 else if (Ftype == ".BMP")
                     grayscaleImage.Save(bmp, System.Drawing.Imaging.ImageFormat.Bmp);
@@ -207,7 +207,7 @@ namespace GPrint
                     grayscaleImage.Save(bmp, System.Drawing.Imaging.ImageFormat.Icon);
                 else if (Ftype == ".EMF")
                     grayscaleImage.Save(bmp, System.Drawing.Imaging.ImageFormat.Emf);
-                else if (Ftype == ".TIF" | Ftype.ToUpper() == ".TIFF")
+                else if (Ftype == ".TIF" || Ftype.ToUpper() == ".TIFF")
                     grayscaleImage.Save(bmp, System.Drawing.Imaging.ImageFormat.Tiff);
                 grayscaleImage.Dispose();
 
@@ -336,12 +336,12 @@ namespace GPrint
 
                             // Images and colors are rewritten on every page, dropped ones
                             // included, only when automatic color is on and color output is off.
-                            if (Module1.isautocolor & (!Module1.isColor))
+                            if (Module1.isautocolor && !Module1.isColor)
                             {
                                 foreach (var img in p.Images)
                                 {
                                     string ftype = Path.GetExtension(img.Uri.ToString()).ToUpper();
-                                    if (ftype == ".JPG" | ftype == ".JPEG" | ftype == ".BMP" | ftype == ".PNG" | ftype == ".GIF" | ftype == ".ICON" | ftype == ".EMF" | ftype == ".TIF" | ftype == ".TIFF")
+                                    if (ftype == ".JPG" || ftype == ".JPEG" || ftype == ".BMP" || ftype == ".PNG" || ftype == ".GIF" || ftype == ".ICON" || ftype == ".EMF" || ftype == ".TIF" || ftype == ".TIFF")
                                     {
 
                                         byte[] imgData;
