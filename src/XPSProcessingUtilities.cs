@@ -254,7 +254,7 @@ namespace GPrint
 
         private void buildNewXPSFile(string xpsFileToProcess, int[] pageSet, bool pageRemoval)
         {
-            Collection imgExtractColl = new Collection();
+            Collection pageUriCollection = new Collection();
             Collection relationshipsCollection = new Collection();
 
             // Open the selected XPS file
@@ -309,7 +309,7 @@ namespace GPrint
                             {
                                 // this is a bit naughty. abusing the collection structure for Key,Item pairing to store the entire collection.
                                 // will use this collection next to reconstruct the page sequence when "pageRemoval" is set to false
-                                imgExtractColl.Add(p.Uri.ToString(), i.ToString());
+                                pageUriCollection.Add(p.Uri.ToString(), i.ToString());
                             }
                         }
                     }
@@ -317,11 +317,11 @@ namespace GPrint
                     if (!pageRemoval)
                     {
                         // A number in pageSet that is not a page in the document has no key in
-                        // imgExtractColl and makes this lookup throw.
+                        // pageUriCollection and makes this lookup throw.
                         foreach (int i in pageSet)
                         {
                             newDocumentWriter.WriteStartElement("PageContent");
-                            newDocumentWriter.WriteAttributeString("Source", imgExtractColl[i.ToString()].ToString());
+                            newDocumentWriter.WriteAttributeString("Source", pageUriCollection[i.ToString()].ToString());
                             newDocumentWriter.WriteEndElement();
                         }
                     }
@@ -386,10 +386,10 @@ namespace GPrint
 
                                                 sWriter.WriteRaw(xstr);
                                             }
-                                            byte[] imgData;
-                                            imgData = ms1.ToArray();
+                                            byte[] pageData;
+                                            pageData = ms1.ToArray();
                                             Stream ss = pp.GetStream(FileMode.Create);
-                                            ss.Write(imgData, 0, imgData.Length);
+                                            ss.Write(pageData, 0, pageData.Length);
                                         }
                                     }
                                 }
