@@ -59,8 +59,8 @@ namespace GPrint
                 int l;
                 l = col.Length;
                 alpha = "";
-                // Length counts the leading quote and '#', so only an 8-digit ARGB value (length
-                // 10 with both) carries an alpha pair at characters 3-4.
+                // Length counts both quotes and the '#', so only an 8-digit ARGB value (length
+                // 11) carries an alpha pair at characters 3-4.
                 if (l > 9)
                     alpha = Strings.Mid(col, 3, 2);
                 // Reads the last six hex digits as three channel bytes, so a value like #80FF0000
